@@ -20,7 +20,7 @@ namespace EvreLor
 
         public static object m_toLock = new object();
 
-        private static int m_tnBackUpCounter = 0;
+        private int m_tnBackUpCounter = 0;
 
         public KEventLogger(string strLogFilePath)
         {
@@ -43,12 +43,14 @@ namespace EvreLor
             try
             {
                 //Create an EventLog instance and assign its source.
-                EventLog evlog = new EventLog();
-                evlog.Source = "Application";
-                //Write an entry to the event log.  
-                strEventText = "Quatefen : " + strEventText;
+                using (EventLog evlog = new EventLog())
+                {
+                    evlog.Source = "Application";
+                    //Write an entry to the event log.  
+                    strEventText = "Quatefen : " + strEventText;
 
-                evlog.WriteEntry(strEventText, (EventLogEntryType)nLevel);
+                    evlog.WriteEntry(strEventText, (EventLogEntryType)nLevel);
+                }
             }
             catch (Exception ex)
             {
@@ -65,11 +67,13 @@ namespace EvreLor
             try
             {
                 //Create an EventLog instance and assign its source.
-                EventLog evlog = new EventLog();
-                evlog.Source = "Application";
-                //Write an entry to the event log.    
-                strEventText = "Quatefen : " + strEventText;
-                evlog.WriteEntry(strEventText, (EventLogEntryType)nLevel);
+                using (EventLog evlog = new EventLog())
+                {
+                    evlog.Source = "Application";
+                    //Write an entry to the event log.    
+                    strEventText = "Quatefen : " + strEventText;
+                    evlog.WriteEntry(strEventText, (EventLogEntryType)nLevel);
+                }
             }
             catch (Exception ex)
             {
@@ -95,7 +99,8 @@ namespace EvreLor
                         m_oStreamWriter.AutoFlush = true;
                     }
                     m_oStreamWriter.Write(Thread.CurrentThread.ManagedThreadId.ToString() + "  ");
-                    m_oStreamWriter.Write(DateTime.Now.ToString() + ":" + DateTime.Now.Millisecond.ToString() + "  ");
+                    DateTime dtNow = DateTime.Now;
+                    m_oStreamWriter.Write(dtNow.ToString() + ":" + dtNow.Millisecond.ToString() + "  ");
                     if (nSeverity == ERROR)
                     {
                         tstrTypeOfLog = "Error";
@@ -140,6 +145,14 @@ namespace EvreLor
             string tstrFileName = "";
             try
             {
+                // after a restart, carry on after the backups already there
+                if (m_tnBackUpCounter == 0)
+                {
+                    while (m_tnBackUpCounter < m_nNoOfBackups && File.Exists(m_strLogFilePath + "Backup" + (m_tnBackUpCounter + 1).ToString() + ".txt"))
+                    {
+                        m_tnBackUpCounter++;
+                    }
+                }
                 if (m_tnBackUpCounter == m_nNoOfBackups)
                 {
                     fnReArrangeBackUpfiles(oFileInfo);

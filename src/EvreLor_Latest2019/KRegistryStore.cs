@@ -2,6 +2,7 @@ using System;
 using System.Security.Cryptography; //for Encrypt
 using System.Text; //for UTFEncoding
 using System.Web;
+using System.Security; //for SecurityElement
 using System.Collections.Generic;
 using System.Xml;
 using System.Collections; //For ArrayList
@@ -673,21 +674,21 @@ namespace EvreLor
         {
             String strXML = "";
             String strPony = "";
-            strXML = strXML + "<email>" + "<id>" + m_strEmailID + "</id>" + "<username>" +
-                                    m_strUsername + "</username>" + "<password>" + strPony +
+            strXML = strXML + "<email>" + "<id>" + SecurityElement.Escape(m_strEmailID) + "</id>" + "<username>" +
+                                    SecurityElement.Escape(m_strUsername) + "</username>" + "<password>" + strPony +
                                     "</password>";
 
             strXML = strXML + "<key>" + m_strPrivatePublicKey + "</key>" + "<publickey>" +
                                               m_strPublicKey + "</publickey>" + "<validfrom>" +
-                                              m_strValidFrom + "</validfrom>" + "<validto>" +
-                                              m_strValidTo + "</validto>";
+                                              SecurityElement.Escape(m_strValidFrom) + "</validfrom>" + "<validto>" +
+                                              SecurityElement.Escape(m_strValidTo) + "</validto>";
 
-            strXML = strXML + "<mode>" + m_strMode + "</mode>" + "<status>" +
-                                               m_strStatus + "</status>" + "<keydate>" +
-                                               m_strCreatedOn + "</keydate>" + "<config>" +
+            strXML = strXML + "<mode>" + SecurityElement.Escape(m_strMode) + "</mode>" + "<status>" +
+                                               SecurityElement.Escape(m_strStatus) + "</status>" + "<keydate>" +
+                                               SecurityElement.Escape(m_strCreatedOn) + "</keydate>" + "<config>" +
                                                m_strConfigXML + "</config>" + "<reseller_id>" + m_iResellerId.ToString() + "</reseller_id>";
 
-            strXML = strXML + "<reseller_image_name>" + m_strResellerImage + "</reseller_image_name>";
+            strXML = strXML + "<reseller_image_name>" + SecurityElement.Escape(m_strResellerImage) + "</reseller_image_name>";
 
             string tstrAllowNotifications = "";
             if (m_bAllowNotifications == true)
@@ -700,21 +701,21 @@ namespace EvreLor
             }
             strXML = strXML + "<addons_allow_notifications>" + tstrAllowNotifications + "</addons_allow_notifications>";
 
-            strXML = strXML + "<account_name>" + m_strAccountName + "</account_name>";
+            strXML = strXML + "<account_name>" + SecurityElement.Escape(m_strAccountName) + "</account_name>";
             strXML = strXML + "<NRReason>" + m_nReasonForNotRegistered.ToString() + "</NRReason>";
             strXML = strXML + "<timeout>" + m_nTimeoutInMins.ToString() + "</timeout>";
-            strXML = strXML + "<service_endpoint>" + m_strServiceEndPoint + "</service_endpoint>";
+            strXML = strXML + "<service_endpoint>" + SecurityElement.Escape(m_strServiceEndPoint) + "</service_endpoint>";
 
             strXML = strXML + "<authenticate_while_sending>" + m_bAuthenticateWhileSending.ToString() + "</authenticate_while_sending>";
             strXML = strXML + "<key_type>" + m_nKeyType.ToString() + "</key_type>";
             strXML = strXML + "<total_space>" + total_space.ToString() + "</total_space>";
-            strXML = strXML + "<region>" + region + "</region>";
-            strXML = strXML + "<bucket>" + bucket + "</bucket>";
+            strXML = strXML + "<region>" + SecurityElement.Escape(region) + "</region>";
+            strXML = strXML + "<bucket>" + SecurityElement.Escape(bucket) + "</bucket>";
 
-            strXML = strXML + "<awslid>" + awslid + "</awslid>";
-            strXML = strXML + "<awsp>" + awsp + "</awsp>";
+            strXML = strXML + "<awslid>" + SecurityElement.Escape(awslid) + "</awslid>";
+            strXML = strXML + "<awsp>" + SecurityElement.Escape(awsp) + "</awsp>";
 
-            strXML = strXML + "<store_email_to_gss_folder>" + store_email_to_gss_folder + "</store_email_to_gss_folder>";
+            strXML = strXML + "<store_email_to_gss_folder>" + SecurityElement.Escape(store_email_to_gss_folder) + "</store_email_to_gss_folder>";
 
             string tstrForceEncryption = "";
             if (forceEncryption == true)
@@ -738,7 +739,7 @@ namespace EvreLor
                 tstrAutoUpdate = "false";
             }
             strXML = strXML + "<auto_update>" + tstrAutoUpdate + "</auto_update>";
-            strXML = strXML + "<ref>" + acceptance_reference + "</ref>";
+            strXML = strXML + "<ref>" + SecurityElement.Escape(acceptance_reference) + "</ref>";
 
             if (!string.IsNullOrEmpty(htmlBody))
             {
@@ -757,7 +758,7 @@ namespace EvreLor
                 tstrGeofenceEnabled = "false";
             }
             strXML = strXML + "<geofence_enabled>" + tstrGeofenceEnabled + "</geofence_enabled>";
-            strXML = strXML + "<geofence_email>" + geofencedEmail + "</geofence_email>";
+            strXML = strXML + "<geofence_email>" + SecurityElement.Escape(geofencedEmail) + "</geofence_email>";
 
             strXML = strXML + "<sender_domain_policy>" + apply_sender_domain_policy.ToString() + "</sender_domain_policy>";
 
@@ -771,7 +772,7 @@ namespace EvreLor
             }
 
 
-            strXML = strXML + "<gss_upload_mode>"+gss_upload_mode+"</gss_upload_mode>";
+            strXML = strXML + "<gss_upload_mode>"+SecurityElement.Escape(gss_upload_mode)+"</gss_upload_mode>";
 
             string tstrProtectAttachments = "";
             if (protect_attachments)
@@ -815,7 +816,7 @@ namespace EvreLor
             for (int i = 0; i < m_arrOldKeys.Count; i++)
             {
                 String strKey = (String)m_arrOldKeys[i];
-                strXML = strXML + "<old_key>" + strKey + "</old_key>";
+                strXML = strXML + "<old_key>" + SecurityElement.Escape(strKey) + "</old_key>";
             }
 
 
@@ -1284,7 +1285,7 @@ namespace EvreLor
         {
 
             String strXML = @"<smimekey>" + @"<serialno>" + m_strSerialNo + @"</serialno>" +
-          @"<subject>" + m_strSubject + @"</subject>" +
+          @"<subject>" + SecurityElement.Escape(m_strSubject) + @"</subject>" +
           @"<smimedata>" + m_strB64Data + @"</smimedata>" + @"</smimekey>";
             return strXML;
         }

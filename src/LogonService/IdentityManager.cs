@@ -110,7 +110,7 @@ namespace EvreLor
                     {
                         foreach (KSecuredEmail objSecuredEmail in lstIdentities)
                         {
-                            if (strQuatefenEmails.IndexOf(objSecuredEmail.EmailId) < 0)
+                            if (("," + strQuatefenEmails).IndexOf("," + objSecuredEmail.EmailId + ",") < 0)
                             {
                                 strQuatefenEmails = strQuatefenEmails + objSecuredEmail.EmailId + ",";
                             }
@@ -1026,6 +1026,7 @@ namespace EvreLor
                                             {
                                                 // Delete the key, no need to try to get out and get no key again & again
                                                 m_objCrypt.fnDeletePublicKeyFile(emailNodes[k].InnerText, Utility.fnGetAppBasePath());
+                                                strKeyEmails += ";";
                                             }
                                             else
                                             {
@@ -1328,7 +1329,7 @@ namespace EvreLor
                             string strSrvPt = "";
                             foreach (KeyValuePair<string, string> entry in m_arrEmailToURL)
                             {
-                                if (entry.Value.Equals(strEmail, StringComparison.OrdinalIgnoreCase))
+                                if (Array.Exists(entry.Value.Split(','), x => x.Equals(strEmail, StringComparison.OrdinalIgnoreCase)))
                                 {
                                     strSrvPt = entry.Key;
                                     break;
@@ -1385,6 +1386,7 @@ namespace EvreLor
                                     nResult = -2;
                                     bOffline = true;
                                 }
+                                break;
                             }
                         }
                     }
@@ -1647,7 +1649,7 @@ namespace EvreLor
                                     {
                                         KSecuredEmail objSecuredEmail = new KSecuredEmail();
 
-                                        strDecKeyValue = KSecure.Symm.Encrypt(strDecKeyValue, password);
+                                        strDecKeyValue = string.IsNullOrEmpty(strDecKeyValue) ? "" : KSecure.Symm.Encrypt(strDecKeyValue, password);
                                         objSecuredEmail.EmailId = strEmail;
                                         objSecuredEmail.Keys = strDecKeyValue;
 

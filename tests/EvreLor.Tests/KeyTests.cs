@@ -44,7 +44,7 @@ namespace EvreLor.Tests
             Assert.True(fnNewIdentityManager().fnSeperateRecipients(arrUsers, ref strRegistered, ref strNonRegistered));
             Assert.Equal(fnPublicHalf(strAliceKey), fnStoredKey("alice@example.com"));
             Assert.Equal(fnPublicHalf(strBobKey), fnStoredKey("bob@example.com"));
-            Assert.Equal("admin@example.com", strNonRegistered);
+            Assert.Equal("admin@example.com;", strNonRegistered);
 
             string strNewAliceKey = fnAddKeyHolder("alice@example.com");
             File.SetLastWriteTimeUtc(Path.Combine(strStandInKeys, "alice@example.com.xml"), DateTime.UtcNow.AddMinutes(1));

@@ -49,7 +49,7 @@ namespace EvreLor.Tests
             objIdentity.geofenceEnabled = objIdentity.apply_sender_domain_policy = objIdentity.protect_attachments = true;
             objIdentity.allow_valid_from = objIdentity.allow_recall = true;
             objIdentity.autoUpdate = false;
-            objIdentity.AccountName = "acct";
+            objIdentity.AccountName = "Smith & Sons <UK>";
             objIdentity.ReasonForNotRegistered = 3;
             objIdentity.TimeoutInMins = 15;
             objIdentity.ServiceEndPoint = "http://127.0.0.1/x";
@@ -69,7 +69,7 @@ namespace EvreLor.Tests
             objIdentity.sp_prompt = "prompt <b>";
             objIdentity.strLicensingInfo = "<model>Live</model>";
             objIdentity.fnAddOldKey(Symm.Encrypt("old1", "secret"));
-            objIdentity.SMIMEKeys.Add(new KSMimeKey { SerialNo = "1", Subject = "CN=a", B64Data = "AA==" });
+            objIdentity.SMIMEKeys.Add(new KSMimeKey { SerialNo = "1", Subject = "CN=a, O=A&B", B64Data = "AA==" });
 
             string strXml = objIdentity.fnGetData();
             Assert.DoesNotContain("Body", strXml);
@@ -79,7 +79,7 @@ namespace EvreLor.Tests
             objBack.UserPass = "secret";
             string strTemplates = "<(html_body|geofenced_html)>[^<]*</\\1>";
             Assert.Equal(Regex.Replace(strXml, strTemplates, ""), Regex.Replace(objBack.fnGetData(), strTemplates, ""));
-            Assert.Equal(new object[] { "<RSAKeyValue/>", "<p>Body</p>", "<p>Geofenced</p>", "old1", "CN=a" },
+            Assert.Equal(new object[] { "<RSAKeyValue/>", "<p>Body</p>", "<p>Geofenced</p>", "old1", "CN=a, O=A&B" },
                 new object[] { objBack.Keys, objBack.htmlBody, objBack.geofencedHtmlTemplate, objBack.fnGetOldKeyAt(0), objBack.SMIMEKeys[0].Subject });
         }
     }

@@ -68,6 +68,45 @@ namespace EvreLor.Tests
             Assert.Equal(nLines, fnReadLog().Split('\n').Length);
         }
 
+        // The loop's error paths once it runs: a record the destination can't take and configurations gone from
+        // the source are logged as errors, the record is left for the next round, and the loop keeps its pace.
+        [Fact]
+        public void Errors_after_the_start_are_logged_and_the_loop_keeps_its_pace()
+        {
+            fnReset();
+            fnCreateDatabases();
+            // the keys already in the store: in this test host the in-process service can't read service_url
+            Asymm objStore = new Asymm();
+            foreach (string strEmail in new string[] { "alice@example.com", "bob@example.com" })
+            {
+                using (System.Security.Cryptography.RSACryptoServiceProvider objRsa = new System.Security.Cryptography.RSACryptoServiceProvider(2048))
+                {
+                    objStore.fnAddPublicKey(strEmail, objStore.fnAddTimeStamptToKeyXML(objRsa.ToXmlString(false), "d1", "Live", ""), strBasePath);
+                }
+            }
+            fnExecute(SOURCE_DB, "INSERT INTO UBOSFRecords (SFKey, GivenName, FamilyName, Amendment) VALUES ('sf1', 'Jane', 'Doe', 'A-001')");
+            fnExecute(DEST_DB, "DROP TABLE UBOSecuredData");
+            fnWriteSettings(SOURCE_DB, 1);
+            EvreLor objService = new EvreLor();
+            objService.StartThread();
+            try
+            {
+                Assert.True(fnWaitFor(() => fnReadLog().Contains("Error  Failed to update records in DB"), 30));
+                Assert.Equal(0L, fnExecute(SOURCE_DB, "SELECT count(*) FROM UBOSFRecords WHERE QuatefenProcessed"));
+
+                fnExecute(SOURCE_DB, "DELETE FROM UBOConfigurations");
+                Assert.True(fnWaitFor(() => fnReadLog().Contains("Error  Failed to get configurations"), 30));
+                int nRounds = fnCount(fnReadLog(), "Getting configurarions");
+                System.Threading.Thread.Sleep(3000);
+                Assert.InRange(fnCount(fnReadLog(), "Getting configurarions") - nRounds, 1, 6);
+            }
+            finally
+            {
+                objService.Stop();
+                System.Threading.Thread.Sleep(1500);
+            }
+        }
+
         // Jobs 3 and 2.
         [Fact]
         public void Settings_are_written_encrypted_and_read_back()

@@ -60,6 +60,7 @@ namespace EvreLor.Tests
         // Both test databases made afresh from the shipped schema, with alice and bob as key holders.
         public static void fnCreateDatabases()
         {
+            NpgsqlConnection.ClearAllPools();
             foreach (string strDB in new string[] { SOURCE_DB, DEST_DB })
             {
                 fnExecute("postgres", "DROP DATABASE IF EXISTS " + strDB + " WITH (FORCE)");

@@ -58,9 +58,9 @@ namespace EvreLor
 
                 while (!bStopService)
                 {
+                    VaultServiceConfig g_ServiceConfig = new VaultServiceConfig();
                     try
                     {
-                        VaultServiceConfig g_ServiceConfig = new VaultServiceConfig();
                         if (g_ServiceConfig.LoadConfigurations())
                         {
                             string strConStr = "Server = {0}; Database = {1}; User Id = {2};Password = {3};";
@@ -75,7 +75,7 @@ namespace EvreLor
                                 objConfig = objtempConfig;
                             }
 
-                            if (objConfig != null)
+                            if (objConfig != null && objtempConfig != null)
                             {
                                 if (!objConfig.UserOneIdentity.Equals(objtempConfig.UserOneIdentity) || !objConfig.UserTwoIdentity.Equals(objtempConfig.UserTwoIdentity))
                                 {
@@ -96,8 +96,8 @@ namespace EvreLor
                                 }
 
                                 m_objEventLogger.fnLog("Getting Secure config. User 1: " + objConfig.UserOneIdentity + ", User 2: " + objConfig.UserTwoIdentity, KEventLogger.INFORMATION, false, null);
-                                m_objEventLogger.fnLog("User 1: " + user1Identiy.m_strEmailId + ", User 2: " + user2Identiy.m_strEmailId, KEventLogger.INFORMATION, false, null);
-                                string strSecureConfig = uboDBMgr.fnGetSecureConfigrations(user1Identiy.m_strKey, user2Identiy.m_strKey, user1Identiy.m_strEmailId, user2Identiy.m_strEmailId);
+                                m_objEventLogger.fnLog("User 1: " + user1Identiy?.m_strEmailId + ", User 2: " + user2Identiy?.m_strEmailId, KEventLogger.INFORMATION, false, null);
+                                string strSecureConfig = uboDBMgr.fnGetSecureConfigrations(user1Identiy?.m_strKey, user2Identiy?.m_strKey, user1Identiy?.m_strEmailId, user2Identiy?.m_strEmailId);
                                 if (!string.IsNullOrEmpty(strSecureConfig))
                                 {
                                     m_objEventLogger.fnLog("Securing record. User 1: " + objConfig.UserOneIdentity + ", User 2: " + objConfig.UserTwoIdentity, KEventLogger.INFORMATION, false, null);
@@ -114,18 +114,17 @@ namespace EvreLor
                             }
 
                         }
-
-                        Thread.Sleep(g_ServiceConfig.nFrequency * 1000);
                     }
                     catch (Exception Ex)
                     {
                         m_objEventLogger.fnLog("Exception in thread loop, exception : " + Ex.Message, KEventLogger.INFORMATION, false, null);
                     }
+                    Thread.Sleep(g_ServiceConfig.nFrequency * 1000);
                 }
             }
             catch (Exception Ex)
             {
-                
+                Utility.fnLogException(m_objEventLogger, Ex, "Start", "");
             }
         }
 
@@ -164,13 +163,18 @@ namespace EvreLor
                         }
 
                         m_objEventLogger.fnLog("Updating records in DB.", KEventLogger.INFORMATION, false, null);
-                        uboDBMgr.fnUpdateSecuredRecordsInDB(objSecuredRecordData, objRecord);
+                        if (!uboDBMgr.fnUpdateSecuredRecordsInDB(objSecuredRecordData, objRecord))
+                        {
+                            bRetVal = false;
+                            m_objEventLogger.fnLog("Failed to update records in DB. Error : " + uboDBMgr.Error, KEventLogger.ERROR, false, null);
+                        }
                     }
                 }
             }
             catch (Exception Ex)
             {
-                
+                bRetVal = false;
+                Utility.fnLogException(m_objEventLogger, Ex, "fnSecureFunction", "");
             }
             return bRetVal;
         }

@@ -141,7 +141,7 @@ namespace EvreLor
             }
             catch (Exception Ex)
             {
-                
+                bRetVal = false;
             }
             return bRetVal;
         }
@@ -193,7 +193,7 @@ namespace EvreLor
             }
             catch (Exception Ex)
             {
-                
+                bRetVal = false;
             }
             return bRetVal;
         }
