@@ -23,15 +23,6 @@ namespace EvreLor.Tests
             return objIdentity == null ? null : objIdentity.m_strKey;
         }
 
-        private static string fnPublicHalf(string strPrivateKey)
-        {
-            using (System.Security.Cryptography.RSACryptoServiceProvider objRsa = new System.Security.Cryptography.RSACryptoServiceProvider())
-            {
-                objRsa.FromXmlString(strPrivateKey);
-                return objRsa.ToXmlString(false);
-            }
-        }
-
         // Job 5: new keys stored, a changed key replaced, a key the service no longer has deleted.
         [Fact]
         public void Key_refresh_stores_new_replaces_changed_and_deletes_nokey()

@@ -79,10 +79,7 @@ namespace EvreLor.Tests
             Asymm objStore = new Asymm();
             foreach (string strEmail in new string[] { "alice@example.com", "bob@example.com" })
             {
-                using (System.Security.Cryptography.RSACryptoServiceProvider objRsa = new System.Security.Cryptography.RSACryptoServiceProvider(2048))
-                {
-                    objStore.fnAddPublicKey(strEmail, objStore.fnAddTimeStamptToKeyXML(objRsa.ToXmlString(false), "d1", "Live", ""), strBasePath);
-                }
+                objStore.fnAddPublicKey(strEmail, objStore.fnAddTimeStamptToKeyXML(fnPublicHalf(fnAddKeyHolder(strEmail)), "d1", "Live", ""), strBasePath);
             }
             fnExecute(SOURCE_DB, "INSERT INTO UBOSFRecords (SFKey, GivenName, FamilyName, Amendment) VALUES ('sf1', 'Jane', 'Doe', 'A-001')");
             fnExecute(DEST_DB, "DROP TABLE UBOSecuredData");

@@ -92,6 +92,15 @@ namespace EvreLor.Tests
             }
         }
 
+        public static string fnPublicHalf(string strPrivateKey)
+        {
+            using (RSACryptoServiceProvider objRsa = new RSACryptoServiceProvider())
+            {
+                objRsa.FromXmlString(strPrivateKey);
+                return objRsa.ToXmlString(false);
+            }
+        }
+
         // Opens a secured record as a key holder: private key -> passphrase -> the record.
         public static string fnOpenSecuredData(string strSecuredData, string strEmail, string strPrivateKey)
         {
