@@ -34,7 +34,7 @@ namespace EvreLor
         {
             try
             {
-                Thread m_ServiceThread = new Thread(new ThreadStart(Start));
+                m_ServiceThread = new Thread(new ThreadStart(Start));
                 m_ServiceThread.Start();
             }
             catch (Exception Ex)
@@ -58,14 +58,14 @@ namespace EvreLor
 
                 while (!bStopService)
                 {
-                    VaultServiceConfig g_ServiceConfig = new VaultServiceConfig();
+                    VaultServiceConfig objServiceConfig = new VaultServiceConfig();
                     try
                     {
-                        if (g_ServiceConfig.LoadConfigurations())
+                        if (objServiceConfig.LoadConfigurations())
                         {
                             string strConStr = "Server = {0}; Database = {1}; User Id = {2};Password = {3};";
-                            string strSourceCon = string.Format(strConStr, g_ServiceConfig.strSourceServer, g_ServiceConfig.strSourceDB, g_ServiceConfig.strSourceUsername, g_ServiceConfig.strSourcePassword);
-                            string strDestCon = string.Format(strConStr, g_ServiceConfig.strDestServer, g_ServiceConfig.strDestDB, g_ServiceConfig.strDestUsername, g_ServiceConfig.strDestPassword);
+                            string strSourceCon = string.Format(strConStr, objServiceConfig.strSourceServer, objServiceConfig.strSourceDB, objServiceConfig.strSourceUsername, objServiceConfig.strSourcePassword);
+                            string strDestCon = string.Format(strConStr, objServiceConfig.strDestServer, objServiceConfig.strDestDB, objServiceConfig.strDestUsername, objServiceConfig.strDestPassword);
                             uboDBMgr = new DataManager(strSourceCon, strDestCon);
                             m_objEventLogger.fnLog("Getting configurarions...", KEventLogger.INFORMATION, false, null);
                             UBOconfigurations objtempConfig = uboDBMgr.fnGetUBOConfugrations();
@@ -101,7 +101,7 @@ namespace EvreLor
                                 if (!string.IsNullOrEmpty(strSecureConfig))
                                 {
                                     m_objEventLogger.fnLog("Securing record. User 1: " + objConfig.UserOneIdentity + ", User 2: " + objConfig.UserTwoIdentity, KEventLogger.INFORMATION, false, null);
-                                    fnSecureFunction(g_ServiceConfig.strSFKey);
+                                    fnSecureFunction(objServiceConfig.strSFKey);
                                 }
                                 else
                                 {
@@ -119,7 +119,7 @@ namespace EvreLor
                     {
                         m_objEventLogger.fnLog("Exception in thread loop, exception : " + Ex.Message, KEventLogger.INFORMATION, false, null);
                     }
-                    Thread.Sleep(g_ServiceConfig.nFrequency * 1000);
+                    Thread.Sleep(objServiceConfig.nFrequency * 1000);
                 }
             }
             catch (Exception Ex)
@@ -148,9 +148,7 @@ namespace EvreLor
                             if (!string.IsNullOrEmpty(strSecuredRecord))
                             {
                                 objSecuredRecordData = new UBOSecuredData();
-                                Guid objGuid = Guid.NewGuid();
-                                string strQuatefenId = objGuid.ToString();
-                                objSecuredRecordData.QuatefenID = strQuatefenId;
+                                objSecuredRecordData.QuatefenID = Guid.NewGuid().ToString();
                                 objSecuredRecordData.Name = objRecord.strGivenName + " " + objRecord.strFamilyName;
                                 objSecuredRecordData.SFID = objRecord.strAmendment;
                                 objSecuredRecordData.SecuredData = strSecuredRecord;
