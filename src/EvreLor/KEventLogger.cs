@@ -55,7 +55,6 @@ namespace EvreLor
             catch (Exception ex)
             {
                 tnRetVal = -1;
-                string ss = ex.Message;
             }
             return tnRetVal;
 
@@ -78,7 +77,6 @@ namespace EvreLor
             catch (Exception ex)
             {
                 tnRetVal = -1;
-                string ss = ex.Message;
             }
             return tnRetVal;
 
