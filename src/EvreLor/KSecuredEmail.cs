@@ -673,9 +673,9 @@ namespace EvreLor
         public String fnGetData()
         {
             String strXML = "";
-            String strPony = "";
+            String strPassword = "";
             strXML = strXML + "<email>" + "<id>" + SecurityElement.Escape(m_strEmailID) + "</id>" + "<username>" +
-                                    SecurityElement.Escape(m_strUsername) + "</username>" + "<password>" + strPony +
+                                    SecurityElement.Escape(m_strUsername) + "</username>" + "<password>" + strPassword +
                                     "</password>";
 
             strXML = strXML + "<key>" + m_strPrivatePublicKey + "</key>" + "<publickey>" +
