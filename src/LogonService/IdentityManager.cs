@@ -824,22 +824,22 @@ namespace EvreLor
                 KParameterXmlGenerator objXml = new KParameterXmlGenerator();
                 objXml.fnAddParameter("loginid", strEmailList);
                 string strActualRequest = objXml.fnGetXml("parameters");
-                CommunicationLayer_GWPAuth.KCommunicationsLayer m_objComm = new CommunicationLayer_GWPAuth.KCommunicationsLayer();
+                CommunicationLayer_GWPAuth.KCommunicationsLayer objComm = new CommunicationLayer_GWPAuth.KCommunicationsLayer();
                 if (m_strGWPWebServiceURL.Length > 0)
                 {
-                    m_objComm.GWPWebServiceURL = m_strGWPWebServiceURL;
+                    objComm.GWPWebServiceURL = m_strGWPWebServiceURL;
                 }
-                m_objComm.ProxyUrl = m_strProxyURL;
-                m_objComm.ProxyBypassList = m_strProxyBypassList;
-                m_objComm.UseTLS12 = m_bUsetTLS12;
-                m_objComm.LogPath = m_strLogPath;
-                CommunicationLayer_GWPAuth.KCommEventArgs m_objCommArgs = m_objComm.fnExecuteCommand_Sync_GWP("CLIENT", "GET_SERVICE_POINT", strActualRequest);
-                if (m_objCommArgs.m_bResult)
+                objComm.ProxyUrl = m_strProxyURL;
+                objComm.ProxyBypassList = m_strProxyBypassList;
+                objComm.UseTLS12 = m_bUsetTLS12;
+                objComm.LogPath = m_strLogPath;
+                CommunicationLayer_GWPAuth.KCommEventArgs objCommArgs = objComm.fnExecuteCommand_Sync_GWP("CLIENT", "GET_SERVICE_POINT", strActualRequest);
+                if (objCommArgs.m_bResult)
                 {
-                    if (m_objCommArgs.m_strResultData.Length > 0)
+                    if (objCommArgs.m_strResultData.Length > 0)
                     {
                         XmlDocument xmlDoc = new XmlDocument();
-                        xmlDoc.LoadXml(m_objCommArgs.m_strResultData);
+                        xmlDoc.LoadXml(objCommArgs.m_strResultData);
                         XmlNodeList spList = xmlDoc.SelectNodes("//service_point");
                         if (spList != null)
                         {
@@ -888,7 +888,7 @@ namespace EvreLor
                 }
                 else
                 {
-                    m_objEventLogger.fnLog("Failed to get service point for " + strEmailList + " error returned by server : " + m_objCommArgs.m_strMessage, KEventLogger.ERROR, false, null);
+                    m_objEventLogger.fnLog("Failed to get service point for " + strEmailList + " error returned by server : " + objCommArgs.m_strMessage, KEventLogger.ERROR, false, null);
                 }
             }
             catch (Exception ex)
@@ -950,10 +950,10 @@ namespace EvreLor
                     objComm.LogPath = m_strLogPath;
                     string strXMLRequest = objXml.fnGetXml("gwp");
 
-                    CommunicationLayer_GWPAuth.KCommEventArgs m_objCommArgs = objComm.fnExecuteCommand_Sync_GWP("KEYS", "GET_ENCRYPTION_KEYS", strXMLRequest);
-                    if (m_objCommArgs.m_bResult)
+                    CommunicationLayer_GWPAuth.KCommEventArgs objCommArgs = objComm.fnExecuteCommand_Sync_GWP("KEYS", "GET_ENCRYPTION_KEYS", strXMLRequest);
+                    if (objCommArgs.m_bResult)
                     {
-                        string strResultXML = m_objCommArgs.m_strResultData;
+                        string strResultXML = objCommArgs.m_strResultData;
                         strRegistered = "";
                         strNonregistered = "";
                         bResult = fnUpdatePublicKeys(strResultXML, ref strRegistered, ref strNonregistered);
@@ -962,7 +962,7 @@ namespace EvreLor
                     else
                     {
                         m_objEventLogger.fnLog("Failed to get encryption key. Param :" + strRecipients, KEventLogger.ERROR, true, null);
-                        m_objEventLogger.fnLog("Error:" + m_objCommArgs.m_strMessage, KEventLogger.ERROR, true, null);
+                        m_objEventLogger.fnLog("Error:" + objCommArgs.m_strMessage, KEventLogger.ERROR, true, null);
                         if (nLocallyAvailableKeys == nRecipients)
                         {
                             m_objEventLogger.fnLog("We have all the keys locally, so using them.", KEventLogger.INFORMATION, false, null);
@@ -970,7 +970,7 @@ namespace EvreLor
                         }
                         else
                         {
-                            bResult = m_objCommArgs.m_bResult;
+                            bResult = objCommArgs.m_bResult;
                         }
                     }
                 }
@@ -1245,10 +1245,10 @@ namespace EvreLor
                 objComm.ProxyBypassList = m_strProxyBypassList;
                 objComm.UseTLS12 = m_bUsetTLS12;
                 objComm.LogPath = m_strLogPath;
-                CommunicationLayer_GWPAuth.KCommEventArgs m_objCommArgs = objComm.fnExecuteCommand_Sync_GWP("KEYS", "GET_NEW_ENCRYPTION_KEYS", objXml.fnGetXml("parameters"));
-                if (m_objCommArgs.m_bResult)
+                CommunicationLayer_GWPAuth.KCommEventArgs objCommArgs = objComm.fnExecuteCommand_Sync_GWP("KEYS", "GET_NEW_ENCRYPTION_KEYS", objXml.fnGetXml("parameters"));
+                if (objCommArgs.m_bResult)
                 {
-                    string strResultXML = m_objCommArgs.m_strResultData;
+                    string strResultXML = objCommArgs.m_strResultData;
                     if (strResultXML.Length > 0)
                     {
                         string strRegistered = "";
@@ -1259,7 +1259,7 @@ namespace EvreLor
                 else
                 {
                     bResult = false;
-                    m_objEventLogger.fnLog("Could not invite recipients, server returned error : " + m_objCommArgs.m_strMessage, KEventLogger.ERROR, false, null);
+                    m_objEventLogger.fnLog("Could not invite recipients, server returned error : " + objCommArgs.m_strMessage, KEventLogger.ERROR, false, null);
                 }
             }
             catch (Exception ex)
@@ -1356,16 +1356,16 @@ namespace EvreLor
                             objComm.UseTLS12 = m_bUsetTLS12;
                             objComm.LogPath = m_strLogPath;
                             objComm.NTimeOut = 300000;
-                            CommunicationLayer_GWPAuth.KCommEventArgs m_objCommArgs = objComm.fnExecuteCommand_Sync_GWP(strService, strMethod, strParamXml);
-                            if (!m_objCommArgs.m_bResult)
+                            CommunicationLayer_GWPAuth.KCommEventArgs objCommArgs = objComm.fnExecuteCommand_Sync_GWP(strService, strMethod, strParamXml);
+                            if (!objCommArgs.m_bResult)
                             {
-                                m_objEventLogger.fnLog("Failed to upload file to appliance GSS. Error :" + m_objCommArgs.m_strMessage, KEventLogger.INFORMATION, false, null);
+                                m_objEventLogger.fnLog("Failed to upload file to appliance GSS. Error :" + objCommArgs.m_strMessage, KEventLogger.INFORMATION, false, null);
                                 int nCode = -1;
-                                if (!string.IsNullOrEmpty(m_objCommArgs.m_strResultData))
+                                if (!string.IsNullOrEmpty(objCommArgs.m_strResultData))
                                 {
 									try
 									{
-										nCode = Convert.ToInt32(m_objCommArgs.m_strResultData);
+										nCode = Convert.ToInt32(objCommArgs.m_strResultData);
 									}
 									catch(Exception)
 									{
@@ -1452,10 +1452,10 @@ namespace EvreLor
                 objComm.ProxyBypassList = m_strProxyBypassList;
                 objComm.UseTLS12 = m_bUsetTLS12;
                 objComm.LogPath = m_strLogPath;
-                CommunicationLayer_GWPAuth.KCommEventArgs m_objCommArgs = objComm.fnExecuteCommand_Sync_GWP(strService, strMethod, strParamXml);
-                if (!m_objCommArgs.m_bResult)
+                CommunicationLayer_GWPAuth.KCommEventArgs objCommArgs = objComm.fnExecuteCommand_Sync_GWP(strService, strMethod, strParamXml);
+                if (!objCommArgs.m_bResult)
                 {
-                    int nCode = Convert.ToInt32(m_objCommArgs.m_strResultData);
+                    int nCode = Convert.ToInt32(objCommArgs.m_strResultData);
                     if (nCode == 3 && bCheckValidity == true)
                     {
                         nResult = 0;
@@ -1470,7 +1470,7 @@ namespace EvreLor
                         {
                             nResult = -1;
                         }
-                        m_objEventLogger.fnLog("Could not update the stats, server returned error : " + m_objCommArgs.m_strMessage, KEventLogger.ERROR, false, null);
+                        m_objEventLogger.fnLog("Could not update the stats, server returned error : " + objCommArgs.m_strMessage, KEventLogger.ERROR, false, null);
                     }
                 }
             }
@@ -1525,13 +1525,13 @@ namespace EvreLor
                 {
                     identity.UserPass = password;
 
-                    KParameterXmlGenerator objXml1 = new KParameterXmlGenerator();                    
-                    objXml1.fnAddParameter("userid", login_id);
-                    objXml1.fnAddParameter("password", SymmIOS.Encrypt(password, KSecure.Constants.IOSEXCHANGE));                  
-                    objXml1.fnAddParameter("emails", strEmailList);
+                    KParameterXmlGenerator objXml = new KParameterXmlGenerator();                    
+                    objXml.fnAddParameter("userid", login_id);
+                    objXml.fnAddParameter("password", SymmIOS.Encrypt(password, KSecure.Constants.IOSEXCHANGE));                  
+                    objXml.fnAddParameter("emails", strEmailList);
 
-                    string strActualRequest = objXml1.fnGetXml("parameters");
-                    CommunicationLayer_GWPAuth.KCommunicationsLayer objComm1 =
+                    string strActualRequest = objXml.fnGetXml("parameters");
+                    CommunicationLayer_GWPAuth.KCommunicationsLayer objComm =
                             new CommunicationLayer_GWPAuth.KCommunicationsLayer();
 
 
@@ -1550,27 +1550,27 @@ namespace EvreLor
                     }
                     if (status && string.IsNullOrEmpty(strServicePoint))
                     {
-                        objComm1.GWPWebServiceURL = m_strGWPWebServiceURL;
+                        objComm.GWPWebServiceURL = m_strGWPWebServiceURL;
                     }
                     else
                     {
-                        objComm1.GWPWebServiceURL = strServicePoint;
+                        objComm.GWPWebServiceURL = strServicePoint;
                     }
 
-                    objComm1.ProxyUrl = m_strProxyURL;
-                    objComm1.ProxyBypassList = m_strProxyBypassList;
-                    objComm1.UseTLS12 = m_bUsetTLS12;
-                    objComm1.LogPath = m_strLogPath;
-                    CommunicationLayer_GWPAuth.KCommEventArgs m_objCommArgs1 =
-                        objComm1.fnExecuteCommand_Sync_GWP("CLIENT", "AUTHENTICATE_ADMIN_AND_GET_CORPORATE_KEYS", strActualRequest, true);
-                    if (m_objCommArgs1.m_bResult)
+                    objComm.ProxyUrl = m_strProxyURL;
+                    objComm.ProxyBypassList = m_strProxyBypassList;
+                    objComm.UseTLS12 = m_bUsetTLS12;
+                    objComm.LogPath = m_strLogPath;
+                    CommunicationLayer_GWPAuth.KCommEventArgs objCommArgs =
+                        objComm.fnExecuteCommand_Sync_GWP("CLIENT", "AUTHENTICATE_ADMIN_AND_GET_CORPORATE_KEYS", strActualRequest, true);
+                    if (objCommArgs.m_bResult)
                     {
-                        string strResultXML = m_objCommArgs1.m_strResultData;
+                        string strResultXML = objCommArgs.m_strResultData;
                         if (!string.IsNullOrEmpty(strResultXML))
                         {
-                            XmlDocument objXmlDoc1 = new XmlDocument();
-                            objXmlDoc1.LoadXml(strResultXML);
-                            XmlNodeList loginNodeList = objXmlDoc1.SelectNodes("//decryption_key");
+                            XmlDocument objXmlDoc = new XmlDocument();
+                            objXmlDoc.LoadXml(strResultXML);
+                            XmlNodeList loginNodeList = objXmlDoc.SelectNodes("//decryption_key");
                             if (loginNodeList != null)
                             {
                                 foreach (XmlNode loginNode in loginNodeList)
@@ -1682,7 +1682,7 @@ namespace EvreLor
                     }
                     else
                     {
-                        strError = m_objCommArgs1.m_strMessage;
+                        strError = objCommArgs.m_strMessage;
                         status = false;
                     }
                 }
