@@ -267,10 +267,10 @@ namespace EvreLor
                                                         {
                                                             strImageValue = imageNode.InnerText;
                                                         }
-                                                        XmlNode bAllowNotifications = keyNode.SelectSingleNode("addons_allow_notifications");
-                                                        if (bAllowNotifications != null)
+                                                        XmlNode allowNotificationsNode = keyNode.SelectSingleNode("addons_allow_notifications");
+                                                        if (allowNotificationsNode != null)
                                                         {
-                                                            allowNotifications = bAllowNotifications.InnerText;
+                                                            allowNotifications = allowNotificationsNode.InnerText;
                                                         }
                                                         
                                                     }
@@ -279,9 +279,9 @@ namespace EvreLor
                                                     int nTimeout = 0;
                                                     bool bAuthenticateWhileSending = false;
                                                     string strStoreIntoArchiveFolder = "";
-                                                    bool nAutoUpdate = true;
-                                                    bool strForceEncrypt = false;
-                                                    bool strShowSendSecureConfirmDialog = true;
+                                                    bool bAutoUpdate = true;
+                                                    bool bForceEncrypt = false;
+                                                    bool bShowSendSecureConfirmDialog = true;
                                                     string strHTMLBody = "";
                                                     bool bGeofencingEnabled = false;
                                                     bool bSenderDomainPolicy = false;
@@ -355,7 +355,7 @@ namespace EvreLor
                                                             {
                                                                 if (strAutoUpdate.Equals("false", StringComparison.CurrentCultureIgnoreCase))
                                                                 {
-                                                                    nAutoUpdate = false;
+                                                                    bAutoUpdate = false;
                                                                 }
                                                             }
                                                         }
@@ -368,7 +368,7 @@ namespace EvreLor
                                                             {
                                                                 if (strForceEncryptData.Equals("true", StringComparison.CurrentCultureIgnoreCase))
                                                                 {
-                                                                    strForceEncrypt = true;
+                                                                    bForceEncrypt = true;
                                                                 }
                                                             }
                                                         }
@@ -380,7 +380,7 @@ namespace EvreLor
                                                             {
                                                                 if (strSendSecureConfirmData.Equals("false", StringComparison.CurrentCultureIgnoreCase))
                                                                 {
-                                                                    strShowSendSecureConfirmDialog = false;
+                                                                    bShowSendSecureConfirmDialog = false;
                                                                 }
                                                             }
                                                         }
@@ -531,10 +531,10 @@ namespace EvreLor
                                                         objSecuredEmail.bucket = strBucket;
                                                         objSecuredEmail.region = strRegion;
                                                         objSecuredEmail.gss_upload_mode = strMode;
-                                                        objSecuredEmail.autoUpdate = nAutoUpdate;
+                                                        objSecuredEmail.autoUpdate = bAutoUpdate;
                                                         objSecuredEmail.htmlBody = strHTMLBody;
-                                                        objSecuredEmail.ShowSecureConfirmDialog = strShowSendSecureConfirmDialog;
-                                                        objSecuredEmail.forceEncryption = strForceEncrypt;
+                                                        objSecuredEmail.ShowSecureConfirmDialog = bShowSendSecureConfirmDialog;
+                                                        objSecuredEmail.forceEncryption = bForceEncrypt;
                                                         objSecuredEmail.geofencedEmail = strGeoFencedEmail;
                                                         objSecuredEmail.geofenceEnabled = bGeofencingEnabled;
                                                         objSecuredEmail.geofencedHtmlTemplate = strGeofencedHTMLTemplate;
