@@ -1010,12 +1010,12 @@ namespace EvreLor
                                 XmlNodeList emailNodes = keyNode.SelectNodes("email");
                                 if (emailNodes != null)
                                 {
-                                    int highestEmailInArr = emailNodes.Count;
-                                    for (int k = 0; k < highestEmailInArr; k++)
+                                    int nEmailCount = emailNodes.Count;
+                                    for (int k = 0; k < nEmailCount; k++)
                                     {
                                         strKeyEmails = strKeyEmails + emailNodes[k].InnerText;
                                         strFirstEmail = emailNodes[k].InnerText;
-                                        if (k < highestEmailInArr - 1)
+                                        if (k < nEmailCount - 1)
                                         {
                                             strKeyEmails += ";";
 
@@ -1592,15 +1592,15 @@ namespace EvreLor
                                         strGXKData = keyroleinGXKNode.InnerText;
                                         if (!string.IsNullOrEmpty(strGXKData))
                                         {
-                                            GXKFile UN = new GXKFile();
-                                            UN.InputData = System.Convert.FromBase64String(strGXKData);
-                                            int nResult = UN.fnLoadGXKFromBuffer();
+                                            GXKFile objGXKFile = new GXKFile();
+                                            objGXKFile.InputData = System.Convert.FromBase64String(strGXKData);
+                                            int nResult = objGXKFile.fnLoadGXKFromBuffer();
                                             if (nResult == 0)
                                             {
-                                                nResult = UN.fnRestoreFromBuffer(login_id, identity.Keys);
+                                                nResult = objGXKFile.fnRestoreFromBuffer(login_id, identity.Keys);
                                                 if (nResult == 0)
                                                 {
-                                                    strDecKeyValue = System.Text.Encoding.UTF8.GetString(UN.OutputData);
+                                                    strDecKeyValue = System.Text.Encoding.UTF8.GetString(objGXKFile.OutputData);
                                                 }
                                             }
                                         }
